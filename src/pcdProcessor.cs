@@ -291,9 +291,9 @@ namespace pcdMagic
                 // get film type and edition
                 pcdDecodeWrap.getMetadata_dll(decoder, 4, description, value);
                 System.Text.StringBuilder value2 = new System.Text.StringBuilder(256);
-                pcdDecodeWrap.getMetadata_dll(decoder, 4, description, value2);
+                pcdDecodeWrap.getMetadata_dll(decoder, 16, description, value2);
 
-                // Auto film: reversal film is split into K14 or E6 by the product text, negative
+                // Auto film: reversal film is split into K14 or E6 by the film name, negative
                 // maps to the negative profile, anything else to the generic one.
                 if (filmSelect == 0)
                 {
