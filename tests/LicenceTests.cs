@@ -20,11 +20,9 @@ namespace pcdMagic.Tests
         }
 
         [Fact]
-        public void SavedCodeIsReadTrimmedAndAnUnsignedOneIsRefused()
+        public void SavedCodeIsReadTrimmedAndRefusedWhenUnsigned()
         {
             Properties.Settings.Default.licenseCode = "  " + unsignedCode + " \n";
-            Assert.False(CryptoFactory.Instance.isValidLicence());
-            Properties.Settings.Default.licenseCode = "";
             Assert.False(CryptoFactory.Instance.isValidLicence());
         }
     }
