@@ -184,6 +184,7 @@ namespace pcdMagic
 
             batchPage batch = new batchPage(initialPage, files, tiffButton.IsChecked.Value, getScannerSelection(), getFilmSelection(), getSizeSelection());
             frame1.NavigationService.Navigate(batch);
+            imagePage = null;
         }
 
         /// <summary>

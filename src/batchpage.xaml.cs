@@ -119,7 +119,7 @@ namespace pcdMagic
 
                 if (fileIndex < fileList.Length)
                 {
-                    label1.Content = "Processing file " + fileIndex.ToString() + " of " + fileList.Length.ToString();
+                    label1.Content = "Processing file " + (fileIndex + 1).ToString() + " of " + fileList.Length.ToString();
 
                     textBlock1.Inlines.Add(new Run("Converting "));
                     textBlock1.Inlines.Add(new Bold(new Run(fileList[fileIndex])));

@@ -223,8 +223,11 @@ namespace pcdMagic
 
         public void MenuItem_Properties(Object sender, RoutedEventArgs e)
         {
-            MetaDataPage metaDataPage = new MetaDataPage(pcdEngine.metaDataCollection(), this);
-            NavigationService.Navigate(metaDataPage);
+            if (pcdEngine != null)
+            {
+                MetaDataPage metaDataPage = new MetaDataPage(pcdEngine.metaDataCollection(), this);
+                NavigationService.Navigate(metaDataPage);
+            }
         }
 
     }

@@ -142,10 +142,13 @@ namespace pcdMagic
                 if (!File.Exists(ipe_file))
                 {
                     ipe_file = null;
-                    // Without the IPE data the largest size index is not available, so fall back
-                    // to 4.
-                    sNum = sNum > 4 ? (uint)4 : sNum;
                 }
+            }
+            if (ipe_file == null)
+            {
+                // Without the IPE data the largest size index is not available, so fall back
+                // to 4.
+                sNum = sNum > 4 ? (uint)4 : sNum;
             }
 
             parseResult = pcdDecodeWrap.parseFile_dll(decoder, file, ipe_file, sNum);
@@ -483,12 +486,12 @@ namespace pcdMagic
 
                     // Output goes beside the source file with the extension swapped and overwrites
                     // an existing file.
-                    FileStream fs = new FileStream(Path.ChangeExtension(fileName, doTIFF ? ".tiff" : ".jpg"), FileMode.Create);
-
-                    // The encoder leaves the stream at its end; rewind before copying.
-                    stream.Seek(0, SeekOrigin.Begin);
-                    stream.CopyTo(fs);
-                    fs.Close();
+                    using (FileStream fs = new FileStream(Path.ChangeExtension(fileName, doTIFF ? ".tiff" : ".jpg"), FileMode.Create))
+                    {
+                        // The encoder leaves the stream at its end; rewind before copying.
+                        stream.Seek(0, SeekOrigin.Begin);
+                        stream.CopyTo(fs);
+                    }
                 }
                 catch (Exception e)
                 {
